@@ -484,7 +484,6 @@ namespace NSEC.Core.Util
                     }
                 }
 
-                response.error = NSTPError.TS_ERROR_SUCCESS;
                 #endregion
             }
             catch (Exception exp)

@@ -46,7 +46,7 @@ namespace NSEC.Core.Models.NetManagement
         {
             try
             {
-                NSTPResponse response = NSTP.TSSendRequest(new NSTPRequest() { cmd = NSTPCmd.TS_CMD_GET_USER_TRAFFIC_MONITOR, uid = uid });
+                NSTPResponse response = NSTP.TSSendRequest(new NSTPRequest() { cmd = NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR, uid = uid });
                 // Any failure here, including a null buffer, a missing root or a non-integer
                 // attribute, resets both speeds to 0.
                 string xml = Encoding.UTF8.GetString(response.buffer);

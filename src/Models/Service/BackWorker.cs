@@ -45,7 +45,7 @@ namespace NSEC.Core.Models.Service
             // NotYet and 1 minute otherwise.
             while (true)
             {
-                if (AppProfile.ActivationState.State == ActiveResult.NotYet)
+                if (AppProfile.ActivationState.State == ActivationState.NotYet)
                 {
                     Thread.Sleep(30 * 60 * 1000);
                 }

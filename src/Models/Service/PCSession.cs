@@ -72,10 +72,10 @@ namespace NSEC.Core.Models.Service
                             {
                                 SessionInfo si = new SessionInfo
                                 {
-                                    PID = session.Attributes["pid"].IsNullAttributes(),
-                                    SessionID = session.Attributes["sid"].IsNullAttributes(),
-                                    Port = session.Attributes["port"].IsNullAttributes(),
-                                    UserName = session.Attributes["user"].IsNullAttributes()
+                                    PID = CommonUtil.IsNullAttributes(session.Attributes["pid"]),
+                                    SessionID = CommonUtil.IsNullAttributes(session.Attributes["sid"]),
+                                    Port = CommonUtil.IsNullAttributes(session.Attributes["port"]),
+                                    UserName = CommonUtil.IsNullAttributes(session.Attributes["user"])
                                 };
                                 //设置会话
                                 lstSessions.Add(si);

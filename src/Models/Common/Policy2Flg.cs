@@ -1,0 +1,9 @@
+namespace NSEC.Core.Models.Common
+{
+    public enum Policy2Flg
+    {
+        Default,
+        Insert,
+        Update
+    }
+}

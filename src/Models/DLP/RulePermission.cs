@@ -1,0 +1,10 @@
+namespace NSEC.Core.Models.DLP
+{
+    public enum RulePermission
+    {
+    }
+
+    public enum RuleOperation
+    {
+    }
+}

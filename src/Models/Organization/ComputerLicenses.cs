@@ -1,0 +1,6 @@
+namespace NSEC.Core.Models.Organization
+{
+    public enum ComputerLicenses
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace NSEC.Core.Services
+{
+    public enum ValueType
+    {
+        Null,
+        Empty,
+        NullOrEmpty
+    }
+}

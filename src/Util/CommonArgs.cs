@@ -1,0 +1,8 @@
+using System;
+
+namespace NSEC.Core.Util
+{
+    public class CommonArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace NSEC.Core.Util
+{
+    public enum LOG_LEVEL
+    {
+        INFO,
+        ERROR
+    }
+}
