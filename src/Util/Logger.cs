@@ -27,7 +27,7 @@ namespace NSEC.Core.Util
                 string log1 = $"[{Convert.ToDateTime(DateTime.Now).ToString("yyyy-MM-dd HH:mm:ss")}][TID:{Thread.CurrentThread.ManagedThreadId}][LEV:{level}]{log}";
                 Debugger.Log(0, null, log1);
 
-                string path = AppDomain.CurrentDomain.BaseDirectory + AppDomain.CurrentDomain.FriendlyName;
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName);
                 string exename = Path.GetFileName(path);
                 string dir = Path.GetDirectoryName(path) + @"\Log";
 

@@ -5,7 +5,7 @@ namespace NSEC.Core.Models.Others
 {
     public class AgentData
     {
-        private readonly string configFile = Path.GetDirectoryName(System.AppDomain.CurrentDomain.BaseDirectory) + "\\Config\\ui.cfg";
+        private readonly string configFile = AppProfile.ConfigDir + "\\ui.cfg";
 
         public bool isNSEC = true;
 

@@ -18,7 +18,7 @@ namespace NSEC.Core.Models.Others
       /// <summary>
       /// Config\config.cfg next to the running executable; Parse and Save both use this path.
       /// </summary>
-      private readonly string configFile = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + "\\Config\\config.cfg";
+      private readonly string configFile = AppProfile.ConfigDir + "\\config.cfg";
 
       /// <summary>
       /// Runs once, through the static instance. A missing or bad file leaves the field defaults,
