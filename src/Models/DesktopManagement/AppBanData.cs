@@ -337,10 +337,10 @@ namespace NSEC.Core.Models.DesktopManagement
                 try
                 {
                     // The local save comes before the upload, so the server copy is only replaced
-                    // from a file that was written; an upload exception returns false with the
-                    // local file already updated.
+                    // from a file that was written; a failed upload returns false with the local
+                    // file already updated.
                     app.Save(xmlFilePath);
-                    NSTP.TSUploadFile(xmlFilePath, "\\static\\config\\apps.xml");
+                    flag = NSTP.TSUploadFile(xmlFilePath, "\\static\\config\\apps.xml");
                 }
                 catch
                 {
