@@ -37,7 +37,7 @@ namespace NSEC.Core.Models.NetManagement {
                     XmlNode xmlNode = xmlDocument.SelectSingleNode("keywords");
                     if (xmlNode != null && xmlNode.Attributes != null) {
                         //从根节点属性中获取关键词列表
-                        keywords = xmlNode.Attributes["items"].Value.Split(';');
+                        keywords = xmlNode.Attributes["items"].Value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                     }
                 }
                 catch {

@@ -207,7 +207,7 @@ namespace NSEC.Core.Models.NetManagement
             // Any error code or empty buffer makes the method return null, which leaves NetList
             // empty.
             NSTPResponse response = NSTP.TSSendRequest(new NSTPRequest() { cmd = NSTPCommand.TS_CMD_GET_TRAFFIC_MONITOR });
-            if (response.error == NSTPError.TS_ERROR_SUCCESS)
+            if (response.error == NSTPError.TS_ERROR_SUCCESS && response.buffer != null)
             {
                 result = Encoding.UTF8.GetString(response.buffer);
             }

@@ -429,9 +429,7 @@ namespace NSEC.Core.Models.NetManagement
                 doc.Save(path);
 
                 //上传
-                NSTP.TSUploadFile(path, "\\static\\config\\webs.xml");
-
-                return (int)ErrorInfo.ErrorCodes.ERR_SUCCESS;
+                return NSTP.TSUploadFile(path, "\\static\\config\\webs.xml") ? (int)ErrorInfo.ErrorCodes.ERR_SUCCESS : 1;
             }
             catch
             {
