@@ -237,9 +237,9 @@ namespace NSEC.Core.Models.DLP {
                         data.file_size = child.Attributes["size_on"].Value;
                         data.file_size_start = Convert.ToInt32(child.Attributes["size_start"].Value);
                         data.file_size_end = Convert.ToInt32(child.Attributes["size_end"].Value);
-                        // Unlike the processor list, empty pieces are kept, so "a;b;" reads back
-                        // as ["a","b",""] and each save-load cycle keeps the trailing empty entry.
-                        data.dirs = child.Attributes["dir"].Value.Split(';').ToList();
+                        // As in the processor list, empty pieces are dropped, so "a;b;" reads back
+                        // as ["a","b"].
+                        data.dirs = child.Attributes["dir"].Value.Split(';').Where(s => !string.IsNullOrEmpty(s)).ToList();
                     }
                 }
             } catch {
