@@ -162,9 +162,9 @@ namespace NSEC.Core.Models
 						            softNode.Run = softNode.Run + temp;
 					            }
 					            workStat.AddSoft(img, softNode);//软件信息添加
-					            // SoftTimes accumulates every entry, including merged duplicates,
-					            // so it equals the sum of all Run values in SoftTable.
-					            workStat.SoftTimes += softNode.Run;//总统计时长添加
+					            // SoftTimes adds each entry's own run once, so it equals the sum of
+					            // all Run values in SoftTable.
+					            workStat.SoftTimes += Convert.ToInt32(sNode.Attributes["run"].Value);//总统计时长添加
 				            }
 			            }
                         //网页节点数据

@@ -47,7 +47,7 @@ namespace NSEC.Core.Models.Reportform
                         case 4:
                             // For example, on 15 March the range is 1 February to the last day of
                             // February.
-                            DateTime begintime = DateTime.Now.AddMonths(-1).AddDays(1 - DateTime.Now.Day);
+                            DateTime begintime = DateTime.Now.AddDays(1 - DateTime.Now.Day).AddMonths(-1);
                             DateTime endtime = DateTime.Now.AddDays(-DateTime.Now.Day);
                             cmd += string.Format(" WHERE date >= '{0}' AND date <= '{1}' GROUP BY uid", begintime.ToString("yyyy-MM-dd"), endtime.ToString("yyyy-MM-dd"));
                             break;
