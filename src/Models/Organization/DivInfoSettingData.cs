@@ -49,9 +49,7 @@ namespace NSEC.Core.Models.Organization
             DataSet infoSet = new DataSet();
             using (MySqlCommand mc = new MySqlCommand("SELECT * FROM tbl_dept WHERE id = @id", conn))
             {
-                // A non-numeric divId throws here, outside the try block, and escapes to the
-                // caller.
-                mc.Parameters.AddWithValue("@id", Convert.ToInt32(divId));
+                mc.Parameters.AddWithValue("@id", divId);
                 try
                 {
                     conn.Open();

@@ -142,9 +142,10 @@ namespace NSEC.Core.Models.Others
             {
                path = AppProfile.ResourcesDir + "\\banner.png";
             }
-            // A Bitmap built from a path keeps that file open while the image is alive; the caller
-            // owns the returned image.
-            Bitmap img = new Bitmap(path);
+            // A Bitmap keeps its stream, and so the file, open while the image is alive; the caller
+            // owns the returned image. The file is opened through a FileStream: under Mono a path
+            // handed to Bitmap goes to libgdiplus as it is, backslashes and all.
+            Bitmap img = new Bitmap(File.OpenRead(path));
             imgSplash = img;
          }
          catch { }
@@ -160,7 +161,7 @@ namespace NSEC.Core.Models.Others
          Image imgSplash = null;
          try
          {
-            Bitmap img = new Bitmap(AppProfile.ResourcesDir + "\\splash.png");
+            Bitmap img = new Bitmap(File.OpenRead(AppProfile.ResourcesDir + "\\splash.png"));
             imgSplash = img;
          }
          catch { }
@@ -176,7 +177,7 @@ namespace NSEC.Core.Models.Others
          Image imgAbout = null;
          try
          {
-            Bitmap img = new Bitmap(AppProfile.ResourcesDir + "\\about.png");
+            Bitmap img = new Bitmap(File.OpenRead(AppProfile.ResourcesDir + "\\about.png"));
             imgAbout = img;
          }
          catch { }
@@ -192,7 +193,7 @@ namespace NSEC.Core.Models.Others
          Image imgBanner = null;
          try
          {
-            Bitmap img = new Bitmap(AppProfile.ResourcesDir + "\\about_banner.jpg");
+            Bitmap img = new Bitmap(File.OpenRead(AppProfile.ResourcesDir + "\\about_banner.jpg"));
             imgBanner = img;
          }
          catch { }
@@ -208,7 +209,7 @@ namespace NSEC.Core.Models.Others
          Image imgHelp = null;
          try
          {
-            Bitmap img = new Bitmap(AppProfile.ResourcesDir + "\\help.png");
+            Bitmap img = new Bitmap(File.OpenRead(AppProfile.ResourcesDir + "\\help.png"));
             imgHelp = img;
          }
          catch { }
@@ -224,7 +225,7 @@ namespace NSEC.Core.Models.Others
          Image imgFeedback = null;
          try
          {
-            Bitmap img = new Bitmap(AppProfile.ResourcesDir + "\\feedback.png");
+            Bitmap img = new Bitmap(File.OpenRead(AppProfile.ResourcesDir + "\\feedback.png"));
             imgFeedback = img;
          }
          catch { }
