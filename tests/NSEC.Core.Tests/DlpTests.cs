@@ -24,15 +24,6 @@ namespace NSEC.Core.Tests
             Env.Init();
         }
 
-        private static void WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (int i = 0; i < seconds * 10 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
-        }
-
         private static string Png()
         {
             using (Bitmap bitmap = new Bitmap(16, 16))
@@ -331,12 +322,12 @@ namespace NSEC.Core.Tests
             {
                 DLPType.CreateXml(file, new List<SoftRuleData> { Soft("dlp-f1", "dlp-office", 5, "dlp-c1") });
                 InitDlpApps.GetInstance();
-                WaitFor(() => !File.Exists(file));
+                Env.WaitFor(() => !File.Exists(file));
                 Assert.Equal(new[] { "dlp-c1" }, DLPType.GetDesSofts().Single(s => s.Guid == "dlp-f1").Apps.Select(a => a.Guid));
 
                 DLPType.CreateXml(file, new List<SoftRuleData> { Soft("dlp-f2", "dlp-office", 5, "dlp-c2") });
                 Activator.CreateInstance(typeof(InitDlpApps), true);
-                WaitFor(() => !File.Exists(file));
+                Env.WaitFor(() => !File.Exists(file));
                 Assert.DoesNotContain(DLPType.GetDesSofts(), s => s.Guid == "dlp-f2");
                 Assert.Equal(1, DLPType.GetDesCount());
             }

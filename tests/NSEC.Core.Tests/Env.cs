@@ -82,6 +82,18 @@ namespace NSEC.Core.Tests
         }
 
         /// <summary>
+        /// Waits until done() holds, for at most the given seconds, and fails the test if it never does.
+        /// </summary>
+        public static void WaitFor(Func<bool> done, int seconds = 10)
+        {
+            for (int i = 0; i < seconds * 10 && !done(); i++)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.True(done());
+        }
+
+        /// <summary>
         /// The log-on reply of a super admin; orgs restricts it to those departments.
         /// </summary>
         public static string Token(string orgs, string parents = "")

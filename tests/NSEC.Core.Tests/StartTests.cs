@@ -25,15 +25,6 @@ namespace NSEC.Core.Tests
             Env.Init();
         }
 
-        private static void WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (int i = 0; i < seconds * 10 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
-        }
-
         [Fact]
         public void SettingsAreSavedAndReadBack()
         {
@@ -188,14 +179,14 @@ namespace NSEC.Core.Tests
             {
                 Env.Reply(NSTPCommand.TS_CLIENT_HOMEPOPUP, "<PopAlert type=\"1\" level=\"4\" message=\"bad.exe\"/>");
                 Env.Reply(NSTPCommand.TS_CLIENT_CENTERSTATE, "<servstate down=\"0\" up=\"0\" unreadalert=\"3\" servversion=\"5.1.1\"/>");
-                WaitFor(() => state.UnreadAlert == 3 && state.LatestPopup.content == "bad.exe");
+                Env.WaitFor(() => state.UnreadAlert == 3 && state.LatestPopup.content == "bad.exe");
                 Assert.Equal("违规进程", state.LatestPopup.title);
                 Assert.Equal(NSEC.Core.PO.PopupsImage.Critical, state.LatestPopup.image);
             }
             finally
             {
                 Env.Reply(NSTPCommand.TS_CLIENT_CENTERSTATE, "<servstate down=\"2048\" up=\"1024\" unreadalert=\"0\" servversion=\"5.1.0\"/>");
-                WaitFor(() => state.UnreadAlert == 0);
+                Env.WaitFor(() => state.UnreadAlert == 0);
             }
         }
 
@@ -283,7 +274,7 @@ namespace NSEC.Core.Tests
             Env.PutFile("\\static\\config\\webs.xml", "<Webs/>");
             Env.PutFile("\\static\\config\\suffix.db", ".doc;.xls;");
             BackWorker.StartWorker();
-            WaitFor(() => File.Exists(Path.Combine(AppProfile.ConfigDir, "suffix.db")) && AppProfile.ActivationState.Guid.Length > 0);
+            Env.WaitFor(() => File.Exists(Path.Combine(AppProfile.ConfigDir, "suffix.db")) && AppProfile.ActivationState.Guid.Length > 0);
             Assert.Equal(".doc;.xls;", File.ReadAllText(Path.Combine(AppProfile.ConfigDir, "suffix.db")));
             Assert.True(File.Exists(Path.Combine(AppProfile.ConfigDir, "apps.xml")));
             Assert.True(File.Exists(Path.Combine(AppProfile.ConfigDir, "webs.xml")));
