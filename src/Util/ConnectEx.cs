@@ -227,7 +227,6 @@ namespace NSEC.Core.Util
                 if (ar.IsCompleted)
                 {
                     state.mrEve.Set();
-                    state.mrEve.Dispose();
                     state.tcpClient.EndConnect(ar);
                 }
             }

@@ -1,5 +1,6 @@
 // STAND-IN, not product code: the remote-desktop viewer that VNC starts beside the library. It
-// shows nothing; it appends its arguments ("ip::port") to nvnviewer.args in its own folder.
+// shows nothing; it appends its arguments ("ip::port") to nvnviewer.args in its own folder (VNC
+// starts it as "<folder>\nvnviewer.exe": under Mono the base directory then stops at the last '/').
 using System;
 using System.IO;
 
@@ -9,7 +10,8 @@ namespace NSEC.Stub.Viewer
     {
         public static void Main(string[] args)
         {
-            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "nvnviewer.args"), string.Join(" ", args) + Environment.NewLine);
+            string folder = Path.GetDirectoryName(typeof(Program).Assembly.Location.Replace('\\', '/'));
+            File.AppendAllText(Path.Combine(folder, "nvnviewer.args"), string.Join(" ", args) + Environment.NewLine);
         }
     }
 }

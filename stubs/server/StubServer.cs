@@ -6,6 +6,16 @@
 //   requests/<cmd>       the body of the last NSTP request with cmd <cmd>
 //   replies/http         the body answered to any HTTP request (the private-domain lookup)
 //   requests/http        the URL of the last HTTP request
+//   replies/agent-<command>   the body answered to agent COMMAND <command> (numbers in
+//                        PO/COMMAND_CONTROL_TYPE.cs, Operations/PowerCommand.cs; raw 6, 8, 26);
+//                        without it the agent closes the connection (it goes away)
+//   replies/nsftp-<cmd>  the body answered to an NSFTP request (TYPE_NSFTP_REQ) of NSFTP_CMD <cmd>
+//   replies/<name>.data  bytes sent after the reply <name>, from the request's "pos" (NSFTP GET)
+//   requests/agent-<command>  the body of the last agent request; for TYPE_PROC_LIST the pid in
+//                        its dataLen, as text
+//   requests/relay       "<COMMAND code> <uid_session>" of the last relay connection
+// Agent: every computer that the run gives AgentPort; power commands are echoed with no body.
+// Relay (AppProfile.TransitPort): answers TS_TUNNELSUCCESS, then pipes bytes to the agent.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -15,6 +25,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using NSEC.Core;
+using NSEC.Core.Models.Operations;
 using NSEC.Core.PO;
 using NSEC.Core.Util;
 
@@ -25,6 +36,8 @@ namespace NSEC.Stub
         public readonly string DataDir;
         public int MasterPort { get; private set; }
         public int HttpPort { get; private set; }
+        public int RelayPort { get; private set; }
+        public int AgentPort { get; private set; }
 
         public StubServer(string dataDir)
         {
@@ -37,10 +50,12 @@ namespace NSEC.Stub
         /// <summary>
         /// Starts every listener; port 0 takes a free port.
         /// </summary>
-        public void Start(int masterPort, int httpPort)
+        public void Start(int masterPort, int httpPort, int relayPort = 0, int agentPort = 0)
         {
             MasterPort = Listen(masterPort, ServeNstp);
             HttpPort = Listen(httpPort, ServeHttp);
+            AgentPort = Listen(agentPort, ServeAgent);
+            RelayPort = Listen(relayPort, ServeRelay);
         }
 
         public string FilePath(string uri)
@@ -171,6 +186,91 @@ namespace NSEC.Stub
             Array.Copy(xml, packet, xml.Length);
             Array.Copy(reply, 0, packet, 512, reply.Length);
             stream.Write(packet, 0, packet.Length);
+        }
+
+        private void ServeAgent(TcpClient client)
+        {
+            NetworkStream stream = client.GetStream();
+            while (true)
+            {
+                byte[] head;
+                try
+                {
+                    head = ReadExactly(stream, 8);
+                }
+                catch (EndOfStreamException)
+                {
+                    return;
+                }
+                short command = BitConverter.ToInt16(head, 2);
+                uint dataLen = BitConverter.ToUInt32(head, 4);
+                byte[] body = command == (short)COMMAND_CONTROL_TYPE.TYPE_PROC_LIST
+                    ? Encoding.UTF8.GetBytes(dataLen.ToString())
+                    : ReadExactly(stream, (int)dataLen);
+                File.WriteAllBytes(RequestPath("agent-" + command), body);
+                byte[] reply = new byte[0];
+                string name = "agent-" + command;
+                int pos = 0;
+                if (command == (short)COMMAND_CONTROL_TYPE.TYPE_NSFTP_REQ)
+                {
+                    XmlDocument request = new XmlDocument();
+                    request.LoadXml(Encoding.UTF8.GetString(body));
+                    name = "nsftp-" + request.DocumentElement.GetAttribute("cmd");
+                    int.TryParse(((XmlElement)request.DocumentElement.FirstChild).GetAttribute("pos"), out pos);
+                }
+                if (!Enum.IsDefined(typeof(PowerCommand), command))
+                {
+                    if (!File.Exists(ReplyPath(name)))
+                    {
+                        return;
+                    }
+                    reply = File.ReadAllBytes(ReplyPath(name));
+                }
+                byte[] header = SocketHelper.BuildPacketHeader(command, (uint)reply.Length);
+                stream.Write(header, 0, header.Length);
+                stream.Write(reply, 0, reply.Length);
+                if (File.Exists(ReplyPath(name + ".data")))
+                {
+                    byte[] data = File.ReadAllBytes(ReplyPath(name + ".data"));
+                    stream.Write(data, pos, data.Length - pos);
+                }
+            }
+        }
+
+        private void ServeRelay(TcpClient client)
+        {
+            NetworkStream stream = client.GetStream();
+            byte[] head = ReadExactly(stream, 8);
+            string id = Encoding.Default.GetString(ReadExactly(stream, 64)).TrimEnd('\0');
+            File.WriteAllText(RequestPath("relay"), BitConverter.ToInt16(head, 2) + " " + id);
+            byte[] answer = SocketHelper.BuildPacketHeader((short)CmdMap.TS_TUNNELSUCCESS, 0);
+            stream.Write(answer, 0, answer.Length);
+            using (TcpClient agent = new TcpClient())
+            {
+                agent.Connect(IPAddress.Loopback, AgentPort);
+                Thread back = new Thread(() => Pipe(agent, client)) { IsBackground = true };
+                back.Start();
+                Pipe(client, agent);
+                back.Join();
+            }
+        }
+
+        private static void Pipe(TcpClient from, TcpClient to)
+        {
+            try
+            {
+                from.GetStream().CopyTo(to.GetStream());
+            }
+            catch (Exception)
+            {
+            }
+            try
+            {
+                to.Client.Shutdown(SocketShutdown.Send);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         private void ServeHttp(TcpClient client)

@@ -24,9 +24,9 @@ namespace NSEC.Core.Tests
         public const string RootDept = "a0000000-0000-0000-0000-000000000001";
         public const string DevDept = "a0000000-0000-0000-0000-000000000002";
         public const string SalesDept = "a0000000-0000-0000-0000-000000000003";
-        /// <summary>Online, NIS and DES licences, in DevDept.</summary>
+        /// <summary>Online, NIS and DES licences, in DevDept; directly on the agent stand-in's port.</summary>
         public const string Alice = "PC-0001";
-        /// <summary>Online, NIS licence, in SalesDept.</summary>
+        /// <summary>Online, NIS licence, in SalesDept; its direct port is closed, so the relay carries it.</summary>
         public const string Bob = "PC-0002";
         /// <summary>Offline, DES licence, in SalesDept.</summary>
         public const string Carol = "PC-0003";
@@ -52,6 +52,7 @@ namespace NSEC.Core.Tests
             Stub = new StubServer(data);
             Stub.Start(0, 0);
             AppProfile.MasterPort = Stub.MasterPort;
+            AppProfile.TransitPort = Stub.RelayPort;
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + Stub.HttpPort + "/");
 
             AppProfile.DBName = "mysql";
@@ -99,7 +100,7 @@ namespace NSEC.Core.Tests
                        $"<Dept ID=\"{DevDept}\" Name=\"研发部\" Parent=\"{RootDept}\"/>" +
                        $"<Dept ID=\"{SalesDept}\" Name=\"销售部\" Parent=\"{RootDept}\"/>" +
                        "</Organizations><Terminals>" +
-                       Terminal(Alice, "alice", DevDept, 1, 384) +
+                       Terminal(Alice, "alice", DevDept, 1, 384, Stub.AgentPort) +
                        Terminal(Bob, "bob", SalesDept, 1, 128) +
                        Terminal(Carol, "carol", SalesDept, 0, 256) +
                        Terminal(Dave, "dave", DevDept, 1, 0) +
@@ -107,9 +108,9 @@ namespace NSEC.Core.Tests
             }
         }
 
-        private static string Terminal(string uid, string name, string dept, int status, int mark)
+        private static string Terminal(string uid, string name, string dept, int status, int mark, int port = 1)
         {
-            return $"<Terminal uid=\"{uid}\" name=\"{name}\" parent_id=\"{dept}\" system_port=\"1\" user_port=\"1\" " +
+            return $"<Terminal uid=\"{uid}\" name=\"{name}\" parent_id=\"{dept}\" system_port=\"{port}\" user_port=\"{port}\" " +
                    $"status=\"{status}\" mark=\"{mark}\" connection_type=\"0\" ip=\"127.0.0.1\" version=\"3.1.207\"/>";
         }
 

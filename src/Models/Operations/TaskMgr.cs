@@ -98,6 +98,7 @@ namespace NSEC.Core.Models.Operations
                     netStream = tcpClient.GetStream();
                     //写入包体
                     netStream.Write(send, 0, send.Length);
+                    killPid = 0;
                     tcpClient.ReceiveTimeout = 3000;
                     COMMAND cmd = new COMMAND();
                     var length = Marshal.SizeOf(cmd);
