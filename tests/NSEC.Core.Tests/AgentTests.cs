@@ -23,15 +23,6 @@ namespace NSEC.Core.Tests
             Env.Init();
         }
 
-        private static void WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (int i = 0; i < seconds * 10 && !done(); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done());
-        }
-
         /// <summary>
         /// The agent stand-in's answer to a command (agent-N) or an NSFTP cmd (nsftp-N); null removes it.
         /// </summary>
@@ -222,7 +213,7 @@ namespace NSEC.Core.Tests
             Power.Sleep(Env.Alice);
             Power.Shutdown(Env.Alice);
             Power.Restart(Env.Alice);
-            WaitFor(() => new[] { PowerCommand.Sleep, PowerCommand.Shutdown, PowerCommand.Restart }.All(c => Request("agent-" + (short)c) != null));
+            Env.WaitFor(() => new[] { PowerCommand.Sleep, PowerCommand.Shutdown, PowerCommand.Restart }.All(c => Request("agent-" + (short)c) != null));
             Assert.False(Power.SendPowerCommand(Env.Carol, PowerCommand.Shutdown));
         }
 
@@ -242,7 +233,7 @@ namespace NSEC.Core.Tests
                 string del = "agent-" + (short)COMMAND_CONTROL_TYPE.TYPE_SHARED_RES_DEL;
                 Forget(del);
                 Assert.True(new SharedRes(Env.Alice).DeleteSharedRes("docs"));
-                WaitFor(() => Request(del) != null);
+                Env.WaitFor(() => Request(del) != null);
                 Assert.Equal("<SharedRes name=\"docs\" />", Request(del));
                 Assert.False(new SharedRes(Env.Carol).EnumSharedRes(out xml));
                 Assert.False(new SharedRes(Env.Carol).DeleteSharedRes("docs"));
@@ -277,13 +268,13 @@ namespace NSEC.Core.Tests
             TaskMgr mgr = new TaskMgr(Env.Alice);
             try
             {
-                WaitFor(() => mgr.Status == 0 && mgr.GetProcessList().Count == 1);
+                Env.WaitFor(() => mgr.Status == 0 && mgr.GetProcessList().Count == 1);
                 ProcessInfo proc = mgr.GetProcessList()[0];
                 Assert.Equal("05", proc.cpu);
                 Assert.Equal("", proc.des);
                 mgr.KillProcess(10);
-                WaitFor(() => Request(list) == "10");
-                WaitFor(() => Request(list) == "0");
+                Env.WaitFor(() => Request(list) == "10");
+                Env.WaitFor(() => Request(list) == "0");
             }
             finally
             {
@@ -298,13 +289,13 @@ namespace NSEC.Core.Tests
             string list = "agent-" + (short)COMMAND_CONTROL_TYPE.TYPE_PROC_LIST;
             Reply(list, "<ProcList/>");
             TaskMgr mgr = new TaskMgr(Env.Alice);
-            WaitFor(() => mgr.Status == 0);
+            Env.WaitFor(() => mgr.Status == 0);
             Reply(list, null);
-            WaitFor(() => mgr.Status == 3);
+            Env.WaitFor(() => mgr.Status == 3);
             Assert.Empty(mgr.GetProcessList());
 
             TaskMgr offline = new TaskMgr(Env.Carol);
-            WaitFor(() => offline.Status == 2);
+            Env.WaitFor(() => offline.Status == 2);
         }
 
         [Fact]
@@ -316,7 +307,7 @@ namespace NSEC.Core.Tests
             try
             {
                 Assert.True(VNC.StartVNCViewer(Env.Alice));
-                WaitFor(() => File.Exists(args) && File.ReadAllText(args).Contains("127.0.0.1::5901"));
+                Env.WaitFor(() => File.Exists(args) && File.ReadAllText(args).Contains("127.0.0.1::5901"));
                 Assert.False(VNC.StartVNCViewer(Env.Carol));
             }
             finally
