@@ -163,11 +163,7 @@ namespace NSEC.Stub
                     error = NSTPError.TS_ERROR_UNHANDLE;
                 }
             }
-            if (error != NSTPError.TS_ERROR_SUCCESS)
-            {
-                reply = new byte[0];
-            }
-            else if (reply.Length > 0)
+            if (reply.Length > 0)
             {
                 reply = CompressionHelper.Compress(resComp, reply);
             }
