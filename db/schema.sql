@@ -216,6 +216,10 @@ CREATE TABLE IF NOT EXISTS tbl_policy2 (
   PRIMARY KEY (id)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- The start notice's row, which DLPType.AppNotify updates through Policy2_Update.
+INSERT INTO tbl_policy2 (policy_id, state, uids, additional)
+  SELECT 1004, 0, '*', '' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM tbl_policy2 WHERE policy_id = 1004);
+
 CREATE TABLE IF NOT EXISTS tbl_record_imsession (
   time DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

@@ -8,8 +8,8 @@ namespace NSEC.Core.PO
     {
         TS_DOWNLOAD = 1,
         TS_UPLOAD = 2,
-        TH_SERVERPORT = 101,
-        TH_USERPORT = 102,
+        TH_SERVERPORT = 102,
+        TH_USERPORT = 101,
         TS_TUNNELSUCCESS = 103
     }
 }

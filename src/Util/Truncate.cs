@@ -36,10 +36,10 @@ namespace NSEC.Core.Util
 
                 if (value == -1)
                 {
-                    byte[] byteStr = System.Text.Encoding.Default.GetBytes(des);
-                    strValue = System.Text.Encoding.Default.GetString(byteStr, 0, index);
+                    byte[] byteStr = System.Text.Encoding.GetEncoding(936).GetBytes(des);
+                    strValue = System.Text.Encoding.GetEncoding(936).GetString(byteStr, 0, index);
                     if (strValue.LastIndexOf("?") != -1)
-                        strValue = System.Text.Encoding.Default.GetString(byteStr, 0, index + 1);
+                        strValue = System.Text.Encoding.GetEncoding(936).GetString(byteStr, 0, index + 1);
 
                     return strValue;
                 }
@@ -59,7 +59,7 @@ namespace NSEC.Core.Util
             int value = 0;
             for (int i = 0; i < Text.Length; i++)
             {
-                if (System.Text.Encoding.Default.GetBytes(Text.Substring(i, 1)).Length > 1)
+                if (System.Text.Encoding.GetEncoding(936).GetBytes(Text.Substring(i, 1)).Length > 1)
                 {
                     value = value + 2;//一个汉字为两个字节
                 }

@@ -4,6 +4,7 @@
 //   files/<uri path>     the NSTP file store (TS_UPLOAD writes it, TS_DOWNLOAD serves it)
 //   replies/<cmd>        the body answered to NSTP cmd <cmd>; without it: TS_ERROR_UNHANDLE
 //   requests/<cmd>       the body of the last NSTP request with cmd <cmd>
+//   requests/<cmd>.uid   the uid of that request's header
 //   replies/http         the body answered to any HTTP request (the private-domain lookup)
 //   requests/http        the URL of the last HTTP request
 //   replies/agent-<command>   the body answered to agent COMMAND <command> (numbers in
@@ -153,6 +154,7 @@ namespace NSEC.Stub
             }
             else
             {
+                File.WriteAllText(RequestPath(cmd + ".uid"), request.GetAttribute("uid"));
                 File.WriteAllBytes(RequestPath(cmd.ToString()), body);
                 if (File.Exists(ReplyPath(cmd.ToString())))
                 {

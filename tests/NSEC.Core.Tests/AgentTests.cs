@@ -101,7 +101,7 @@ namespace NSEC.Core.Tests
             Assert.Equal("102", forward.DocumentElement.GetAttribute("cmd"));
             XmlDocument para = new XmlDocument();
             para.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(forward.DocumentElement.GetAttribute("para"))));
-            Assert.Equal((short)CmdMap.TH_SERVERPORT + " " + Env.Bob + "_" + para.DocumentElement.GetAttribute("session"), Request("relay"));
+            Assert.Equal(forward.DocumentElement.GetAttribute("cmd") + " " + Env.Bob + "_" + para.DocumentElement.GetAttribute("session"), Request("relay"));
             Assert.Equal("", Request("agent-" + (short)PowerCommand.Restart));
         }
 

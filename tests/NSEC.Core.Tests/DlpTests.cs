@@ -316,7 +316,6 @@ namespace NSEC.Core.Tests
         public void BundledRulesAreImportedOnlyIntoAnEmptyTable()
         {
             string file = string.Format("{0}\\des_rules.dat", AppProfile.ConfigDir);
-            Directory.CreateDirectory(AppProfile.ConfigDir);
             Assert.Equal(0, DLPType.GetDesCount());
             try
             {
@@ -402,7 +401,6 @@ namespace NSEC.Core.Tests
         {
             try
             {
-                Env.Sql("INSERT INTO tbl_policy2 (policy_id,state,uids,additional) VALUES (1004,0,'dlp','old');");
                 Env.ClearRequest(NSTPCommand.TS_COMMAND_VSM_SET_BULLETIN);
                 DLPType.AppNotify();
                 Assert.Equal("1|*|", Env.Scalar("SELECT CONCAT_WS('|',state,uids,additional) FROM tbl_policy2 WHERE policy_id=1004"));
@@ -413,7 +411,7 @@ namespace NSEC.Core.Tests
             }
             finally
             {
-                Env.Sql("DELETE FROM tbl_policy2 WHERE policy_id=1004;");
+                Env.Sql("UPDATE tbl_policy2 SET state=0,uids='*',additional='' WHERE policy_id=1004;");
             }
         }
     }

@@ -106,10 +106,18 @@ namespace NSEC.Core.Tests
                 Env.Reply(NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR, "<netTrafficDto down=\"2048\" up=\"1024\"/>");
                 traffic.InitUserTraffic(Env.Alice);
                 Assert.True(SpinWait.SpinUntil(() => { traffic.GetUserNetTraffic(ref down, ref up); return down == 2 && up == 1; }, 10000));
+                Assert.Equal(Env.Alice, File.ReadAllText(Env.Stub.RequestPath(NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR + ".uid")));
 
                 Env.Reply(NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR, null);
                 traffic.InitUserTraffic(Env.Alice);
                 Assert.True(SpinWait.SpinUntil(() => { traffic.GetUserNetTraffic(ref down, ref up); return down == 0 && up == 0; }, 10000));
+
+                // Polls come every five seconds: after a second for one in flight, none may follow.
+                traffic.DestroyUserTraffic();
+                Thread.Sleep(1000);
+                Env.ClearRequest(NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR);
+                Thread.Sleep(5500);
+                Assert.Null(Env.Request(NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR));
             }
             finally
             {

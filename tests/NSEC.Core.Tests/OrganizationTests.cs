@@ -381,8 +381,10 @@ namespace NSEC.Core.Tests
                 new object[] { CommonUtil.IsNullNode(a.SelectSingleNode("b")), CommonUtil.IsNullNode(null), CommonUtil.IsNullAttributes(a.Attributes["n"]),
                                CommonUtil.IsNullAttributes(null), CommonUtil.NodeZero(a.SelectSingleNode("b")), CommonUtil.NodeZero(null),
                                CommonUtil.AttributesZero(a.Attributes["n"]), CommonUtil.AttributesZero(null) });
-            Assert.Equal(new[] { "short", "one two...", "abcdef..." },
-                new[] { Truncate.getDes("short", 10), Truncate.getDes("one two three", 10), Truncate.getDes("abcdefghijkl", 6) });
+            // A Chinese character takes two columns; Mono's code page 936 drops a half one.
+            Assert.Equal(new[] { "short", "one two...", "abcdef...", "安全管...", "安全管..." },
+                new[] { Truncate.getDes("short", 10), Truncate.getDes("one two three", 10), Truncate.getDes("abcdefghijkl", 6),
+                        Truncate.getDes("安全管理控制台系统", 6), Truncate.getDes("安全管理控制台系统", 7) });
             Assert.Equal("0cc175b9c0f1b6a831c399e269772661", HashHelper.GetMD5("a"));
         }
 

@@ -28,7 +28,6 @@ namespace NSEC.Core.Tests
         [Fact]
         public void SettingsAreSavedAndReadBack()
         {
-            Directory.CreateDirectory(AppProfile.ConfigDir);
             LocalConfig config = LocalConfig.GetInstance();
             config.IPorWID = "nsec.example";
             config.IPorType = IPServerType.PublicDomain;
@@ -46,7 +45,6 @@ namespace NSEC.Core.Tests
         [Fact]
         public void ConfigWithoutServTypeTakesANameForAPrivateDomain()
         {
-            Directory.CreateDirectory(AppProfile.ConfigDir);
             File.WriteAllText(Path.Combine(AppProfile.ConfigDir, "config.cfg"), "<config ServIP=\"web-42\" Exp=\"x\"/>");
             LocalConfig read = (LocalConfig)Activator.CreateInstance(typeof(LocalConfig), true);
             Assert.Equal(IPServerType.PrivateDomain, read.IPorType);

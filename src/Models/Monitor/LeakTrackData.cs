@@ -38,7 +38,6 @@ namespace NSEC.Core.Models.Monitor
         /// </summary>
         public bool DownloadSuffixDB()
         {
-            System.IO.Directory.CreateDirectory(AppProfile.ConfigDir);
             return NSTP.TSDownloadFileToFile("\\static\\config\\suffix.db", string.Format("{0}\\suffix.db", AppProfile.ConfigDir));
         }
     }
