@@ -155,7 +155,7 @@ namespace NSEC.Core.Tests
         [Fact]
         public void PolicyRowsAreSavedUpdatedAndDeleted()
         {
-            const string mine = "DELETE FROM tbl_policy2 WHERE policy_id IN (20,21,22);";
+            const string mine = "DELETE FROM tbl_policy2 WHERE policy_id IN (20,21,22,23);";
             try
             {
                 Env.Sql(mine);
@@ -182,6 +182,18 @@ namespace NSEC.Core.Tests
                 Assert.Equal(new object[] { 0, "夜间", Env.Alice + ";", "z" }, new object[] { Row(21).State, Row(21).Name, Row(21).Uid, Row(21).Additional });
                 Assert.Equal("白天", Row(22).Name);
                 Assert.Equal("说明", Env.Scalar("SELECT des FROM tbl_policy2 WHERE policy_id=22"));
+
+                // Several edited and new rows in one batch: each keeps its own statement.
+                Policy2Datas first = Row(21), second = Row(22);
+                first.Flg = second.Flg = Policy2Flg.Update;
+                first.Additional = "z2";
+                second.Additional = "w2";
+                batch = new Hashtable { { "a", first }, { "b", second },
+                    { "c", new Policy2Datas { Flg = Policy2Flg.Insert, PolicyId = 23, State = 1, Name = "n1", Uid = "*", Additional = "" } },
+                    { "d", new Policy2Datas { Flg = Policy2Flg.Insert, PolicyId = 23, State = 1, Name = "n2", Uid = "*", Additional = "" } } };
+                Assert.Equal(4, CommonMonitorPolicyData.UpdatePolicy(batch, null, null));
+                Assert.Equal(new[] { "z2", "w2" }, new[] { Row(21).Additional, Row(22).Additional });
+                Assert.Equal(new[] { "n1", "n2" }, CommonMonitorPolicyData.GetPolicy2Infos(23, UserType.Both).Select(p => p.Name).OrderBy(n => n));
 
                 Assert.Equal(0, CommonMonitorPolicyData.Policy2Del(22));
                 Assert.Equal(0, Row(22).State);

@@ -70,6 +70,9 @@ namespace NSEC.Core.Tests
                 File.WriteAllText(Env.Stub.ReplyPath("http"), "ip=127.0.0.1&saas=1&port_master=" + (master + 1) + "&db_name=" + AppProfile.DBName);
                 Assert.True(config.GetServInfo());
                 Assert.EndsWith("wid_config.php?webid=web-42", File.ReadAllText(Env.Stub.RequestPath("http")));
+                config.IPorWID = "web+42";
+                Assert.True(config.GetServInfo());
+                Assert.EndsWith("wid_config.php?webid=web%2B42", File.ReadAllText(Env.Stub.RequestPath("http")));
                 Assert.Equal("127.0.0.1", AppProfile.ServIP);
                 Assert.Equal(master + 1, AppProfile.MasterPort);
                 File.Delete(Env.Stub.ReplyPath("http"));

@@ -634,22 +634,22 @@ namespace NSEC.Core.Models.Common
                             cmObj.Parameters.AddWithValue("@id" + index, data.Id);
                             break;
                         case Policy2Flg.Insert:
-                            insertSql = string.Format(" INSERT INTO tbl_policy2(policy_id,state,name,update_date,uids,additional)" +
-                                        "VALUES(@policyId, @state{0},@name{0}, NOW(), @uids{0}, @additional{0}); ", index);
-                            cmObj.Parameters.AddWithValue("@policyId", data.PolicyId);
+                            insertSql += string.Format(" INSERT INTO tbl_policy2(policy_id,state,name,update_date,uids,additional)" +
+                                        "VALUES(@policyId{0}, @state{0},@name{0}, NOW(), @uids{0}, @additional{0}); ", index);
+                            cmObj.Parameters.AddWithValue("@policyId" + index, data.PolicyId);
                             cmObj.Parameters.AddWithValue("@state" + index, data.State);
                             cmObj.Parameters.AddWithValue("@name" + index, data.Name);
                             cmObj.Parameters.AddWithValue("@uids" + index, data.Uid);
                             cmObj.Parameters.AddWithValue("@additional" + index, data.Additional);
                             break;
                         case Policy2Flg.Update:
-                            updateSql = string.Format(" UPDATE tbl_policy2 SET state = @state{0},name=@name{0},update_date = NOW(),"
-                                        + "uids = @uids{0},additional = @additional{0} WHERE id = @id;", index);
+                            updateSql += string.Format(" UPDATE tbl_policy2 SET state = @state{0},name=@name{0},update_date = NOW(),"
+                                        + "uids = @uids{0},additional = @additional{0} WHERE id = @id{0};", index);
                             cmObj.Parameters.AddWithValue("@state" + index, data.State);
                             cmObj.Parameters.AddWithValue("@name" + index, data.Name);
                             cmObj.Parameters.AddWithValue("@uids" + index, data.Uid);
                             cmObj.Parameters.AddWithValue("@additional" + index, data.Additional);
-                            cmObj.Parameters.AddWithValue("@id", data.Id);
+                            cmObj.Parameters.AddWithValue("@id" + index, data.Id);
                             break;
                     }
                     index++;

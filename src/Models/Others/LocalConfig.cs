@@ -225,7 +225,7 @@ namespace NSEC.Core.Models.Others
                   break;
                case IPServerType.PrivateDomain:
                   {
-                     string url = string.Format("http://api.vendor.example/service/wid_config.php?webid={0}", IPorWID);
+                     string url = string.Format("http://api.vendor.example/service/wid_config.php?webid={0}", Uri.EscapeDataString(IPorWID));
                      RequestItem requestItem = new RequestItem
                      {
                         URL = url,
