@@ -281,7 +281,6 @@ namespace NSEC.Core.Models.Common
                             cmObj.Parameters.Clear();
                         }
                     }
-                    catch { }
                     finally
                     {
                         conObj.Close();
@@ -710,8 +709,7 @@ namespace NSEC.Core.Models.Common
         /// <returns></returns>
         public static int Policy2Del(int policyId)
         {
-            // Only switches the policy off and keeps its rows. Database errors are swallowed, so
-            // this returns 0 even if the update failed.
+            // Only switches the policy off and keeps its rows. Returns 1 if the update failed.
             int retinfo;
             try
             {
@@ -729,7 +727,6 @@ namespace NSEC.Core.Models.Common
                             cmObj.Parameters.Clear();
                         }
                     }
-                    catch { }
                     finally
                     {
                         conObj.Close();

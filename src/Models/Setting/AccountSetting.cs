@@ -276,7 +276,7 @@ namespace NSEC.Core.Models.Setting
                             {
                                 id = reader["id"].ToString(),
                                 name = reader["name"].ToString(),
-                                super = reader["super_admin"] == null ? 0 : Convert.ToInt32(reader["super_admin"]),
+                                super = reader["super_admin"] is DBNull ? 0 : Convert.ToInt32(reader["super_admin"]),
                             };
                             admin.type = admin.super == 0 ? "普通管理员" : "超级管理员";
                             admins.Add(admin);
