@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -54,7 +55,18 @@ namespace NSEC.Core.Tests
 
             ExternalFileData file = new ExternalFileData { Chat = "1", Mail = "1", Sizelimit = "1", SizeStart = 1.5m, SizeEnd = 20, TypeFlg = "1", FileType = ".doc;" };
             file.OtherDetails.Add("ftp.exe");
-            ExternalFileData fileRead = ExternalFile.GetScSettingData(ExternalFile.CreateXml(file));
+            // Read back where the decimal separator is a comma.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            ExternalFileData fileRead;
+            try
+            {
+                fileRead = ExternalFile.GetScSettingData(ExternalFile.CreateXml(file));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             Assert.Equal(new[] { "1", "0", "1", "0", "1", "1", ".doc;" },
                 new[] { fileRead.Chat, fileRead.Browser, fileRead.Mail, fileRead.Others, fileRead.Sizelimit, fileRead.TypeFlg, fileRead.FileType });
             Assert.Equal(1.5m, fileRead.SizeStart);

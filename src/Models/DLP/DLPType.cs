@@ -616,8 +616,7 @@ namespace NSEC.Core.Models.DLP
                     nodeC.SetAttribute("control_attributes", app.ControlAttributes);
                     nodeC.SetAttribute("l1_ctrl", app.L1Ctrl);
                     nodeC.SetAttribute("l2_ctrl", app.L2Ctrl);
-                    // Program custom_excpath is not written to the file, so an export and
-                    // re-import sets it to empty through the insert.
+                    nodeC.SetAttribute("custom_excpath", app.CustomExcpath.Aggregate(string.Empty, (current, s) => current + string.Format("{0};", s)));
                     node.AppendChild(nodeC);
                 }
             }
@@ -703,7 +702,9 @@ namespace NSEC.Core.Models.DLP
                                             ValidationType = Convert.ToInt32(nodec.Attributes["validation_type"].Value),
                                             ControlAttributes = nodec.Attributes["control_attributes"].Value,
                                             L1Ctrl = nodec.Attributes["l1_ctrl"].Value,
-                                            L2Ctrl = nodec.Attributes["l2_ctrl"].Value
+                                            L2Ctrl = nodec.Attributes["l2_ctrl"].Value,
+                                            CustomExcpath = CommonUtil.IsNullAttributes(nodec.Attributes["custom_excpath"])
+                                                .Split(';').Where(s => !string.IsNullOrEmpty(s)).ToList<string>()
                                         };
 
                                         item.Apps.Add(child);

@@ -329,10 +329,7 @@ namespace NSEC.Core.Models.DLP
                                 // the remaining sections keep their defaults while earlier fields
                                 // stay filled.
                                 ret.IsSpecifiedSize = child.Attributes["on"].Value;
-                                // Convert.ToDecimal uses the current culture. A value such as
-                                // "100.5" written with the invariant culture can be misread on a
-                                // locale that uses ',' as the decimal separator.
-                                ret.BackupSize = Convert.ToDecimal(child.Attributes["size"].Value);                            
+                                ret.BackupSize = Convert.ToDecimal(child.Attributes["size"].Value, CultureInfo.InvariantCulture);                            
                             }
                         }
                         //外出文件
@@ -342,8 +339,8 @@ namespace NSEC.Core.Models.DLP
                             XmlNode child = xmlteml.SelectSingleNode("normal");
                             if (child != null && child.Attributes != null)
                             {
-                                ret.OutFile.MaxCount = Convert.ToDecimal(child.Attributes["count"].Value);
-                                ret.OutFile.MaxDay = Convert.ToDecimal(child.Attributes["day"].Value);
+                                ret.OutFile.MaxCount = Convert.ToDecimal(child.Attributes["count"].Value, CultureInfo.InvariantCulture);
+                                ret.OutFile.MaxDay = Convert.ToDecimal(child.Attributes["day"].Value, CultureInfo.InvariantCulture);
                                 ret.OutFile.Type =child.Attributes["type"].Value;
                             }
                             child = xmlteml.SelectSingleNode("senior");

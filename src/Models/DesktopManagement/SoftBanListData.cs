@@ -1,3 +1,4 @@
+using System;
 using System.Data;
 
 namespace NSEC.Core.Models.DesktopManagement
@@ -37,7 +38,7 @@ namespace NSEC.Core.Models.DesktopManagement
             drNew["name"] = WebName;
             drNew["KeyFieldName"] = WebName;
             // The root's null parent marks it as the top of the tree.
-            drNew["ParentFieldName"] = null;
+            drNew["ParentFieldName"] = DBNull.Value;
             drNew["type"] = 1;
             dt.Rows.Add(drNew);
 

@@ -40,11 +40,8 @@ namespace NSEC.Core.Models.NetManagement
                     if (node.Attributes["size"] != null)
                     {
                         data.Sizelimit = node.Attributes["size"].Value;
-                        // Convert.ToDecimal uses the current culture, while CreateXml writes with
-                        // the invariant culture, so the two match only where the decimal separator
-                        // is ".".
-                        data.SizeStart = Convert.ToDecimal(node.Attributes["size_start"].Value);
-                        data.SizeEnd = Convert.ToDecimal(node.Attributes["size_end"].Value);
+                        data.SizeStart = Convert.ToDecimal(node.Attributes["size_start"].Value, CultureInfo.InvariantCulture);
+                        data.SizeEnd = Convert.ToDecimal(node.Attributes["size_end"].Value, CultureInfo.InvariantCulture);
                     }
 
                     if (node.Attributes["file_type"] != null)

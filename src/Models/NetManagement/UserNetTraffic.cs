@@ -44,9 +44,10 @@ namespace NSEC.Core.Models.NetManagement
         /// </summary>
         private void GetUserNetTraffic()
         {
+            string user = uid;
             try
             {
-                NSTPResponse response = NSTP.TSSendRequest(new NSTPRequest() { cmd = NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR, uid = uid });
+                NSTPResponse response = NSTP.TSSendRequest(new NSTPRequest() { cmd = NSTPCommand.TS_CMD_GET_USER_TRAFFIC_MONITOR, uid = user });
                 // Any failure here, including a null buffer, a missing root or a non-integer
                 // attribute, resets both speeds to 0.
                 string xml = Encoding.UTF8.GetString(response.buffer);
@@ -58,9 +59,17 @@ namespace NSEC.Core.Models.NetManagement
                 XmlElement root = (XmlElement)doc.SelectSingleNode("netTrafficDto");
 
                 // The values are parsed as int, so a rate above int.MaxValue fails and reads as 0;
-                // the result is in KB, with 2048 giving 2.
-                downSpeed = Convert.ToDouble(int.Parse(root.GetAttribute("down"))) / 1024;
-                upSpeed = Convert.ToDouble(int.Parse(root.GetAttribute("up"))) / 1024;
+                // the result is in KB, with 2048 giving 2. A poll for a user switched away from
+                // meanwhile is dropped.
+                lock (autoEvent)
+                {
+                    if (!user.Equals(uid))
+                    {
+                        return;
+                    }
+                    downSpeed = Convert.ToDouble(int.Parse(root.GetAttribute("down"))) / 1024;
+                    upSpeed = Convert.ToDouble(int.Parse(root.GetAttribute("up"))) / 1024;
+                }
             }
             catch (Exception)
             {
@@ -97,14 +106,17 @@ namespace NSEC.Core.Models.NetManagement
         /// </summary>
         public void InitUserTraffic(string user)
         {
-            autoEvent.Set();
-            if (!user.Equals(this.uid))
+            lock (autoEvent)
             {
-                downSpeed = 0d;
-                upSpeed = 0d;
-            }
+                if (!user.Equals(this.uid))
+                {
+                    downSpeed = 0d;
+                    upSpeed = 0d;
+                }
 
-            uid = user;
+                uid = user;
+            }
+            autoEvent.Set();
         }
 
         public void DestroyUserTraffic()

@@ -388,16 +388,7 @@ namespace NSEC.Core.Models.NetManagement
             try
             {
                 string path = string.Format("{0}\\webs.xml", AppProfile.ConfigDir);
-                if (Directory.Exists(AppProfile.ConfigDir))
-                {
-                    if (File.Exists(path))
-                    {
-                        // The existing file is deleted before the new one is built, so a failure
-                        // later in the try leaves no webs.xml at all.
-                        File.Delete(path);
-                    }
-                }
-                else
+                if (!Directory.Exists(AppProfile.ConfigDir))
                 {
                     Directory.CreateDirectory(AppProfile.ConfigDir);
                 }
@@ -426,7 +417,14 @@ namespace NSEC.Core.Models.NetManagement
                         }
                     }
                 }
-                doc.Save(path);
+                // The new file is written beside the existing one, which is replaced only once the
+                // new one is complete, so a failure on the way keeps the old webs.xml.
+                doc.Save(path + ".tmp");
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+                File.Move(path + ".tmp", path);
 
                 //上传
                 return NSTP.TSUploadFile(path, "\\static\\config\\webs.xml") ? (int)ErrorInfo.ErrorCodes.ERR_SUCCESS : 1;
