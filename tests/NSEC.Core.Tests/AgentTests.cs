@@ -193,6 +193,11 @@ namespace NSEC.Core.Tests
                 Assert.Contains("pos=\"" + first + "\"", Request("agent-" + (short)COMMAND_CONTROL_TYPE.TYPE_NSFTP_REQ));
                 Assert.Equal(data, File.ReadAllBytes(local));
 
+                // A read that times out still closes the file, with all that came.
+                File.Delete(local);
+                Assert.Equal(data.Length, ftp.DownloadFile(uri, local, 0, data.Length + 1, null));
+                Assert.Equal(data, File.ReadAllBytes(local));
+
                 Reply("nsftp-4", NsftpReply(4, 2));
                 Assert.Equal(0, ftp.DownloadFile(uri, local, 0, data.Length, null));
             }
@@ -236,6 +241,8 @@ namespace NSEC.Core.Tests
                 Env.WaitFor(() => Request(del) != null);
                 Assert.Equal("<SharedRes name=\"docs\" />", Request(del));
                 Assert.False(new SharedRes(Env.Carol).EnumSharedRes(out xml));
+                Reply("agent-" + (short)COMMAND_CONTROL_TYPE.TYPE_SHARED_RES_ENUM, null);
+                Assert.False(new SharedRes(Env.Alice).EnumSharedRes(out xml));
                 Assert.False(new SharedRes(Env.Carol).DeleteSharedRes("docs"));
             }
             finally

@@ -79,7 +79,7 @@ namespace NSEC.Core.Models.Operations
                     //读回复包
                     int cmdSize = Marshal.SizeOf(new COMMAND());
                     byte[] cmdBytes = new byte[cmdSize];
-                    netStream.Read(cmdBytes, 0, cmdSize);
+                    SocketHelper.StreamRead(netStream, ref cmdBytes, cmdSize);
                     IntPtr intPtr = Marshal.AllocHGlobal(cmdSize);
                     Marshal.Copy(cmdBytes, 0, intPtr, cmdSize);
                     COMMAND command = (COMMAND)Marshal.PtrToStructure(intPtr, new COMMAND().GetType());
@@ -147,7 +147,7 @@ namespace NSEC.Core.Models.Operations
                     //读回复包
                     int cmdSize = Marshal.SizeOf(new COMMAND());
                     byte[] cmdBytes = new byte[cmdSize];
-                    netStream.Read(cmdBytes, 0, cmdSize);
+                    SocketHelper.StreamRead(netStream, ref cmdBytes, cmdSize);
                     IntPtr intPtr = Marshal.AllocHGlobal(cmdSize);
                     Marshal.Copy(cmdBytes, 0, intPtr, cmdSize);
                     COMMAND command = (COMMAND)Marshal.PtrToStructure(intPtr, new COMMAND().GetType());
@@ -214,7 +214,7 @@ namespace NSEC.Core.Models.Operations
                     //读回复包
                     int cmdSize = Marshal.SizeOf(new COMMAND());
                     byte[] cmdBytes = new byte[cmdSize];
-                    netStream.Read(cmdBytes, 0, cmdSize);
+                    SocketHelper.StreamRead(netStream, ref cmdBytes, cmdSize);
                     IntPtr intPtr = Marshal.AllocHGlobal(cmdSize);
                     Marshal.Copy(cmdBytes, 0, intPtr, cmdSize);
                     COMMAND command = (COMMAND)Marshal.PtrToStructure(intPtr, new COMMAND().GetType());
@@ -266,7 +266,7 @@ namespace NSEC.Core.Models.Operations
                     //读回复包
                     int cmdSize = Marshal.SizeOf(new COMMAND());
                     byte[] cmdBytes = new byte[cmdSize];
-                    netStream.Read(cmdBytes, 0, cmdSize);
+                    SocketHelper.StreamRead(netStream, ref cmdBytes, cmdSize);
                     IntPtr intPtr = Marshal.AllocHGlobal(cmdSize);
                     Marshal.Copy(cmdBytes, 0, intPtr, cmdSize);
                     COMMAND command = (COMMAND)Marshal.PtrToStructure(intPtr, new COMMAND().GetType());
@@ -312,6 +312,7 @@ namespace NSEC.Core.Models.Operations
             if (RefreshTCPClient())
             {
                 NetworkStream netStream = client.GetStream();
+                FileStream fileStream = null;
                 netStream.ReadTimeout = 5000;
                 try
                 {
@@ -331,7 +332,7 @@ namespace NSEC.Core.Models.Operations
                     //读回复包
                     int cmdSize = Marshal.SizeOf(new COMMAND());
                     byte[] cmdBytes = new byte[cmdSize];
-                    netStream.Read(cmdBytes, 0, cmdSize);
+                    SocketHelper.StreamRead(netStream, ref cmdBytes, cmdSize);
                     IntPtr intPtr = Marshal.AllocHGlobal(cmdSize);
                     Marshal.Copy(cmdBytes, 0, intPtr, cmdSize);
                     COMMAND command = (COMMAND)Marshal.PtrToStructure(intPtr, new COMMAND().GetType());
@@ -352,7 +353,7 @@ namespace NSEC.Core.Models.Operations
                         if (iErr == (int)NSFTP_ERROR.OK)
                         {
                             //创建文件
-                            FileStream fileStream = new FileStream(dst, FileMode.OpenOrCreate, FileAccess.Write);
+                            fileStream = new FileStream(dst, FileMode.OpenOrCreate, FileAccess.Write);
                             fileStream.Seek(pos, SeekOrigin.Begin);
                             while (lDown < toDownload)
                             {
@@ -386,6 +387,8 @@ namespace NSEC.Core.Models.Operations
                 catch (Exception ex)
                 {
                     Debugger.Log(0, null, "exception ex=" + ex);
+                    if (fileStream != null)
+                        fileStream.Close();
                 }
                 netStream.Close();
             }

@@ -82,7 +82,7 @@ namespace NSEC.Core.Models.Operations
                     int size = Marshal.SizeOf(reply);
 
                     var buffer = new byte[size];
-                    tcpStream.Read(buffer, 0, size);
+                    SocketHelper.StreamRead(tcpStream, ref buffer, size);
 
                     IntPtr ptr = Marshal.AllocHGlobal(size);
                     Marshal.Copy(buffer, 0, ptr, size);

@@ -91,7 +91,10 @@ namespace NSEC.Core.Models.Operations
                     COMMAND cmd = new COMMAND();
                     var length = Marshal.SizeOf(cmd);
                     var reBytes = new byte[length];
-                    netStream.Read(reBytes, 0, length);
+                    if (!SocketHelper.StreamRead(netStream, ref reBytes, length))
+                    {
+                        throw new Exception();
+                    }
                     var intPtr = Marshal.AllocHGlobal(length);
                     Marshal.Copy(reBytes, 0, intPtr, length);
                     cmd = (COMMAND)Marshal.PtrToStructure(intPtr, cmd.GetType());

@@ -29,7 +29,7 @@ namespace NSEC.Core.Models.Operations
                     COMMAND reply = default(COMMAND);
                     int size = Marshal.SizeOf(reply);
                     byte[] replyBuffer = new byte[size];
-                    networkStream.Read(replyBuffer, 0, size);
+                    SocketHelper.StreamRead(networkStream, ref replyBuffer, size);
                     IntPtr ptr = Marshal.AllocHGlobal(size);
                     Marshal.Copy(replyBuffer, 0, ptr, size);
                     COMMAND command = (COMMAND)Marshal.PtrToStructure(ptr, reply.GetType());

@@ -103,7 +103,7 @@ namespace NSEC.Core.Models.Operations
                     COMMAND cmd = new COMMAND();
                     var length = Marshal.SizeOf(cmd);
                     var reBytes = new byte[length];
-                    netStream.Read(reBytes, 0, length);
+                    SocketHelper.StreamRead(netStream, ref reBytes, length);
                     var intPtr = Marshal.AllocHGlobal(length);
                     Marshal.Copy(reBytes, 0, intPtr, length);
                     cmd = (COMMAND)Marshal.PtrToStructure(intPtr, cmd.GetType());
