@@ -317,7 +317,7 @@ namespace NSEC.Core.Tests
         [Fact]
         public void WebVisitsAreCountedPerComputerAndDomain()
         {
-            DateTime day = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1).AddHours(10);
+            DateTime day = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-2).AddHours(10);
             try
             {
                 Env.Sql("INSERT INTO tbl_computer (uid,user_name,dept,ip,mark) VALUES ('RPT-1','r1',@p0,'10.0.0.1',0),('RPT-2','r2',@p1,'10.0.0.2',0)", Env.DevDept, Env.SalesDept);
@@ -353,6 +353,10 @@ namespace NSEC.Core.Tests
         public void WebVisitsTakeTheRangeOfEachFlag()
         {
             List<DateTime> dates = EdgeDates();
+            DateTime today = DateTime.Today, first = today.AddDays(1 - today.Day);
+            // 0 today, 1 yesterday, 2 eight days, 3 last month, 4 the month before last.
+            Func<DateTime, bool>[] inRange = { d => d == today, d => d == today.AddDays(-1), d => d >= today.AddDays(-7),
+                d => d < first && d >= first.AddMonths(-1), d => d < first.AddMonths(-1) && d >= first.AddMonths(-2) };
             try
             {
                 Env.Sql("INSERT INTO tbl_computer (uid,user_name,dept,ip,mark) VALUES ('RPT-1','r1',@p0,'10.0.0.1',0)", Env.DevDept);
@@ -362,12 +366,16 @@ namespace NSEC.Core.Tests
                 }
                 foreach (int flg in new[] { 0, 1, 2, 3, 4 })
                 {
-                    double count = InRange(dates, flg, 8, DateTime.Today.AddMonths(-1)).Count();
+                    double count = dates.Count(inRange[flg]);
                     Assert.Equal(count, WebStatReport.WebTimesData(flg).Single(w => w.Uid == "RPT-1").WebTimes);
                     Assert.Equal(count, WebStatReport.ImTimesData(flg).Single(w => w.Uid == "RPT-1").WebTimes);
                     Assert.Equal(count, Assert.Single(WebStatReport.AccessFlow(flg, "RPT-1")).WebTimes);
                     Assert.Equal(count, WebStatReport.DomainCount(flg).Single(w => w.Domain == "rpt.example").WebTimes);
                 }
+                // The monthly report takes a record of any of the months given.
+                DateTime mindate = DateTime.MaxValue;
+                List<string> months = new List<string> { first.AddMonths(-1).ToString("yyyy-MM"), first.AddMonths(-2).ToString("yyyy-MM") };
+                Assert.Equal(dates.Count(inRange[3]) + dates.Count(inRange[4]), WebStatReport.GetWebsReport(months, null, 0, ref mindate).Single(w => w.Uid == "RPT-1").WebTimes);
             }
             finally
             {

@@ -28,16 +28,16 @@ namespace NSEC.Core.Models.Reportform
                     sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 0 DAY) <= date(T01.date)";
                     break;
                 case 1:
-                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 2 DAY) <= date(T01.date)";
+                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 DAY) = date(T01.date)";
                     break;
                 case 2:
                     sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 WEEK) <= date(T01.date)";
                     break;
                 case 3:
-                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 MONTH) <= date(T01.date)";
+                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 1";
                     break;
                 case 4:
-                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 1";
+                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 2";
                     break;
             }
             sql_command += " GROUP BY T01.uid";
@@ -94,9 +94,10 @@ namespace NSEC.Core.Models.Reportform
             for (int i = 0; i < months.Count; i++)
             {
 
-                sql_cmd += string.Format(" AND DATE_FORMAT(T01.date,'%Y-%m') = @month{0}", i);
+                sql_cmd += string.Format(" {1} DATE_FORMAT(T01.date,'%Y-%m') = @month{0}", i, i == 0 ? "AND (" : "OR");
                 cmd.Parameters.AddWithValue("@month" + i, months[i]);
             }
+            if (months.Count > 0) sql_cmd += ")";
 
             sql_cmd += " AND T02.dept=T03.id ";
 
@@ -193,16 +194,16 @@ namespace NSEC.Core.Models.Reportform
                     sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 0 DAY) <= date(T01.date)";
                     break;
                 case 1:
-                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 2 DAY) <= date(T01.date)";
+                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 DAY) = date(T01.date)";
                     break;
                 case 2:
                     sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 WEEK) <= date(T01.date)";
                     break;
                 case 3:
-                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 MONTH) <= date(T01.date)";
+                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 1";
                     break;
                 case 4:
-                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 1";
+                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 2";
                     break;
             }
             sql_command += " AND T01.uid = @uid";
@@ -297,16 +298,16 @@ namespace NSEC.Core.Models.Reportform
                     sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 0 DAY) <= date(T01.date)";
                     break;
                 case 1:
-                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 2 DAY) <= date(T01.date)";
+                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 DAY) = date(T01.date)";
                     break;
                 case 2:
                     sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 WEEK) <= date(T01.date)";
                     break;
                 case 3:
-                    sql_command = sql_command + " AND DATE_SUB(CURDATE(), INTERVAL 1 MONTH) <= date(T01.date)";
+                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 1";
                     break;
                 case 4:
-                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 1";
+                    sql_command = sql_command + " AND PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(T01.date,'%Y%m')) = 2";
                     break;
             }
             sql_command += " GROUP BY T01.uid";
@@ -374,16 +375,16 @@ namespace NSEC.Core.Models.Reportform
                     sql_command = sql_command + " DATE_SUB(CURDATE(), INTERVAL 0 DAY) <= date(date)";
                     break;
                 case 1:
-                    sql_command = sql_command + " DATE_SUB(CURDATE(), INTERVAL 2 DAY) <= date(date)";
+                    sql_command = sql_command + " DATE_SUB(CURDATE(), INTERVAL 1 DAY) = date(date)";
                     break;
                 case 2:
                     sql_command = sql_command + " DATE_SUB(CURDATE(), INTERVAL 1 WEEK) <= date(date)";
                     break;
                 case 3:
-                    sql_command = sql_command + " DATE_SUB(CURDATE(), INTERVAL 1 MONTH) <= date(date)";
+                    sql_command = sql_command + " PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(date,'%Y%m')) = 1";
                     break;
                 case 4:
-                    sql_command = sql_command + " PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(date,'%Y%m')) = 1";
+                    sql_command = sql_command + " PERIOD_DIFF(DATE_FORMAT(NOW(),'%Y%m'),DATE_FORMAT(date,'%Y%m')) = 2";
                     break;
             }
             sql_command += " GROUP BY url";
