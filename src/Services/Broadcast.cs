@@ -20,7 +20,8 @@ namespace NSEC.Core.Services
             int TickCount = System.Environment.TickCount;
             // Throttles sends to at most one per 5 s. The check and update are unsynchronised, so
             // racing callers can both send.
-            if (TickCount - preTickCount > 5000)
+            // Taken as unsigned, the difference also holds while TickCount is negative or wraps.
+            if ((uint)(TickCount - preTickCount) > 5000)
             {
                 preTickCount = TickCount;
                 Thread t = new Thread(PushServerIPThread);
@@ -55,9 +56,19 @@ namespace NSEC.Core.Services
             byte[] sendData = Encoding.UTF8.GetBytes(doc.InnerXml);
             UdpClient u = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
             IPEndPoint iep1 = new IPEndPoint(IPAddress.Parse("255.255.255.255"), PORT);
-            // Exceptions are not caught, so a send failure ends this background thread unhandled.
-            u.Send(sendData, sendData.Length, iep1);
-            u.Close();
+            // A failed send (no active interface, broadcast refused) is dropped, so it cannot end
+            // the process from this background thread.
+            try
+            {
+                u.Send(sendData, sendData.Length, iep1);
+            }
+            catch (SocketException)
+            {
+            }
+            finally
+            {
+                u.Close();
+            }
         }        
     }
 }

@@ -38,8 +38,8 @@ namespace NSEC.Core.Services
         private int totalCount;
 
         /// <summary>
-        /// Rebuilt in place by OrgData while holding pcPool.SyncRoot. GetDepts hands out this same
-        /// list without a lock.
+        /// Rebuilt in place by OrgData while holding pcPool.SyncRoot. GetDepts hands out a copy
+        /// taken under the same lock.
         /// </summary>
         private List<OrgInfo> OrgInfos = new List<OrgInfo>();
 
@@ -50,7 +50,6 @@ namespace NSEC.Core.Services
 
         private ComputerPool()
         {
-            // The initial load runs outside any lock, before the polling thread exists.
             this.GetOrgAndTerminals();
             Thread thread = new Thread(UpdateThread);
             thread.IsBackground = true;
@@ -147,7 +146,10 @@ namespace NSEC.Core.Services
 
         public List<OrgInfo> GetDepts()
         {
-            return this.OrgInfos;
+            lock (pcPool.SyncRoot)
+            {
+                return this.OrgInfos.ToList();
+            }
         }
 
         /// <summary>
@@ -211,7 +213,10 @@ namespace NSEC.Core.Services
                     doc.Load(new MemoryStream(Encoding.GetEncoding("UTF-8").GetBytes(info)));
                     // OrgData clears the pool before parsing. A throw part-way through leaves a
                     // partial pool until the next successful poll.
-                    OrgData(doc);
+                    lock (pcPool.SyncRoot)
+                    {
+                        OrgData(doc);
+                    }
                 }
                 else
                 {
@@ -392,7 +397,10 @@ namespace NSEC.Core.Services
                 if (!string.IsNullOrEmpty(info))
                 {
                     doc.Load(new MemoryStream(Encoding.GetEncoding("UTF-8").GetBytes(info)));
-                    InitData(doc);
+                    lock (pcPool.SyncRoot)
+                    {
+                        InitData(doc);
+                    }
                 }
                 else
                 {
@@ -415,14 +423,15 @@ namespace NSEC.Core.Services
         }
 
         /// <summary>
-        /// Unlike OrgData, this does not reset offlineCount and does not filter by the admin's
-        /// orgs. A missing deptDtoes or uId node throws.
+        /// Unlike OrgData, this does not filter by the admin's orgs. A missing deptDtoes or uId
+        /// node throws.
         /// </summary>
         private void InitData(XmlDocument docu)
         {
             this.pcPool.Clear();
             this.deptInfo.Clear();
             this.onlineCount = 0;
+            this.offlineCount = 0;
             this.totalCount = 0;
             foreach (XmlNode dept in docu.SelectSingleNode("deptDtoes").ChildNodes)
             {
@@ -455,11 +464,13 @@ namespace NSEC.Core.Services
                             // have already been added.
                             pcPool.Add(pc.uid, pc);
 
-                            // This re-reads the node directly instead of using pc.status, so a
-                            // missing pcActiveStatus throws here even though StrToInt gave 0.
-                            if (System.Convert.ToInt16(termInfo.SelectSingleNode("pcActiveStatus").InnerText) == 1)
+                            if (pc.status == 1)
                             {
                                 this.onlineCount++;
+                            }
+                            else if (pc.status == 0)
+                            {
+                                this.offlineCount++;
                             }
                             totalCount++;
                         }

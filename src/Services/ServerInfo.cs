@@ -27,9 +27,9 @@ namespace NSEC.Core.Services
 
         public DateTime GetServerTime()
         {
-            // Ticks are 100 ns, so 10000 ticks equal one millisecond of TickCount. TickCount wraps
-            // about every 24.9 days, which makes this estimate jump.
-            return new DateTime(date.Ticks + (10000 * (Environment.TickCount - tickCount)));
+            // Ticks are 100 ns, so 10000 ticks equal one millisecond of TickCount. Taken as
+            // unsigned, the elapsed time stays right across the TickCount wrap (up to 49.7 days).
+            return new DateTime(date.Ticks + (10000L * (uint)(Environment.TickCount - tickCount)));
         }
 
         private void GetServerTimePrivate()

@@ -27,13 +27,33 @@ namespace NSEC.Core.Models.Service
         private static void InitWorkerThread()
         {
             //线程中需要务必捕获异常，否则将有程序崩溃的可能 
+            // Each step has its own try, so one that throws does not skip the later ones.
             try
             {
-                // These steps share one try, so the first one that throws skips all the later
-                // ones.
                 Activation.GetInstance().GetApplicationCode();
+            }
+            catch (Exception e)
+            {
+                Debugger.Log(0, null, e.Message);
+            }
+            try
+            {
                 AppBanData.GetAppLib();
+            }
+            catch (Exception e)
+            {
+                Debugger.Log(0, null, e.Message);
+            }
+            try
+            {
                 WebsiteLibData.GetWebLib();
+            }
+            catch (Exception e)
+            {
+                Debugger.Log(0, null, e.Message);
+            }
+            try
+            {
                 //获取泄密追踪过滤后缀
                 LeakTrackData.GetInstance().DownloadSuffixDB();
             }
