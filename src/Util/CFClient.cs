@@ -38,7 +38,7 @@ namespace NSEC.Core.Util
                     int pksize = Marshal.SizeOf(typeof(COMMAND));
                     byte[] bytesHead = new byte[pksize];
 
-                    stream.Read(bytesHead, 0, pksize);
+                    SocketHelper.StreamRead(stream, ref bytesHead, pksize);
 
                     IntPtr pnt = Marshal.AllocHGlobal(pksize);
                     Marshal.Copy(bytesHead, 0, pnt, pksize);
@@ -114,7 +114,10 @@ namespace NSEC.Core.Util
                     int pksize = Marshal.SizeOf(typeof(COMMAND));
                     byte[] bytesHead = new byte[pksize];
 
-                    stream.Read(bytesHead, 0, pksize);
+                    if (!SocketHelper.StreamRead(stream, ref bytesHead, pksize))
+                    {
+                        throw new Exception();
+                    }
 
                     IntPtr pnt = Marshal.AllocHGlobal(pksize);
                     Marshal.Copy(bytesHead, 0, pnt, pksize);
@@ -123,7 +126,10 @@ namespace NSEC.Core.Util
 
                     byte[] data = new byte[cmd.dataLen];
 
-                    stream.Read(data, 0, (int)cmd.dataLen);
+                    if (!SocketHelper.StreamRead(stream, ref data, (int)cmd.dataLen))
+                    {
+                        throw new Exception();
+                    }
 
                     xml = Encoding.UTF8.GetString(data);
 
@@ -159,7 +165,7 @@ namespace NSEC.Core.Util
 
         public Boolean Connected()
         {
-            return client.Connected;
+            return client != null && client.Connected;
         }
 
         public void Close()

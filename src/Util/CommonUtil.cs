@@ -249,7 +249,7 @@ namespace NSEC.Core.Util
                     c[i] = (char)12288;
                     continue;
                 }
-                if (c[i]<127)
+                if (c[i] > 32 && c[i] < 127)
                     c[i] = (char)(c[i] + 65248);
             }
             return new String(c);
@@ -292,7 +292,7 @@ namespace NSEC.Core.Util
             else
             {
                 return Regex.IsMatch(tel, @"^(0[0-9]{2,3}\-)?([2-9][0-9]{6,7})+(\-[0-9]{1,4})?$") ||
-                    Regex.IsMatch(tel, @"^[1]+[3,5,7,8]+\d{9}");
+                    Regex.IsMatch(tel, @"^1[3578]\d{9}$");
             }
         }
         /// <summary>
@@ -300,7 +300,7 @@ namespace NSEC.Core.Util
         /// </summary>
         public static bool IsMobile(string mobile)
         {
-            return Regex.IsMatch(mobile, @"^[1]+[3,5,7,8]+\d{9}");
+            return Regex.IsMatch(mobile, @"^1[3578]\d{9}$");
         }
         /// <summary>
         /// 判断是否全为中文或全为英文和数字

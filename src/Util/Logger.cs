@@ -7,6 +7,7 @@ namespace NSEC.Core.Util
 {
     public static class Logger
     {
+        private static readonly object sync = new object();
         /// <summary>
         /// Joins the two parts as "mark!log".
         /// </summary>
@@ -36,6 +37,7 @@ namespace NSEC.Core.Util
                     Directory.CreateDirectory(dir);
                 }
 
+                lock (sync)
                 using (StreamWriter sw = new StreamWriter(string.Format(@"{0}\{1}_{2}.log", dir, exename,
                 DateTime.Now.ToString("yyyy-MM-dd")), true))
                 {

@@ -230,9 +230,8 @@ namespace NSEC.Core.Util
                 if (response.error == NSTPError.TS_ERROR_SUCCESS)
                 {
                     // Strips a UTF-8 byte order mark (EF BB BF). An empty body leaves
-                    // response.buffer null, and a body under 3 bytes is out of range; both end in
-                    // a null return.
-                    if(response.buffer[0] == 0xEF && response.buffer[1] == 0xBB && response.buffer[2] == 0xBF)
+                    // response.buffer null, which ends in a null return.
+                    if(response.buffer.Length > 2 && response.buffer[0] == 0xEF && response.buffer[1] == 0xBB && response.buffer[2] == 0xBF)
                     {
                         buffer = new byte[response.buffer.Length - 3];
                         Array.Copy(response.buffer, 3, buffer, 0, response.buffer.Length - 3);
@@ -373,8 +372,6 @@ namespace NSEC.Core.Util
                 byte[] buffer;
                 #region 构建请求
 
-                BuildRequestHeader(request, out buffer);
-                stream.Write(buffer, 0, buffer.Length);
                 if(request.stream != null)
                 {
                     // Compression replaces the caller's stream with a MemoryStream holding the
@@ -392,6 +389,12 @@ namespace NSEC.Core.Util
                         request.stream = new MemoryStream(temp2.Length);
                         request.stream.Write(temp2, 0, temp2.Length);
                     }
+                }
+                // The header's len is the size of the body as sent, after compression.
+                BuildRequestHeader(request, out buffer);
+                stream.Write(buffer, 0, buffer.Length);
+                if(request.stream != null)
+                {
                     request.stream.Seek(0, SeekOrigin.Begin);
                     int rsplit = 0;
                     // Sends the body in chunks of at most 4096 bytes, seeking each time so the
@@ -420,7 +423,7 @@ namespace NSEC.Core.Util
                 // 读取头
                 buffer = new byte[512];
                 // The header is the 512 bytes that precede the body.
-                stream.Read(buffer, 0, buffer.Length);
+                SocketHelper.StreamRead(stream, ref buffer, buffer.Length);
 
                 ParseResponseHeader(buffer, ref response);
 

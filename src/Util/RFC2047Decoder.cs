@@ -82,9 +82,9 @@ namespace NSEC.Core.Util
                 }
             }
 
-            // Only plain text is flushed here. An encoded word never closed by "?=" stays in
-            // rfc2047 and is left out of the result.
+            // An encoded word never closed by "?=" is kept as text, each '_' read as a space.
             result.Append(normalString.ToString());
+            result.Append(rfc2047.ToString());
             return result.ToString();
         }
 

@@ -7,7 +7,7 @@ namespace NSEC.Core.Util
     {
         public static string getDes(string des, int index)
         {
-            if (Text_Length(des) >= index)
+            if (Text_Length(des) > index)
             {
                 return getTruncate(des, index) + "...";
             }
@@ -22,7 +22,7 @@ namespace NSEC.Core.Util
         {
             string strValue = des;
             int value = 0;
-            if (Text_Length(des) >= index)
+            if (Text_Length(des) > index)
             {
                 value = des.LastIndexOf(" ");
                 if (value == -1)

@@ -19,7 +19,6 @@
 // Relay (AppProfile.TransitPort): answers TS_TUNNELSUCCESS, then pipes bytes to the agent.
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -127,11 +126,8 @@ namespace NSEC.Stub
             int cmd = int.Parse(request.GetAttribute("cmd"));
             CompressionType reqComp = (CompressionType)int.Parse(request.GetAttribute("reqComp"));
             CompressionType resComp = (CompressionType)int.Parse(request.GetAttribute("resComp"));
-            // len is the body's size before compression: a GZip body is read until it gives that.
-            int len = int.Parse(request.GetAttribute("len"));
-            byte[] body = reqComp == CompressionType.GZip
-                ? ReadExactly(new GZipStream(stream, CompressionMode.Decompress, true), len)
-                : ReadExactly(stream, len);
+            // len is the body's size as sent, after compression.
+            byte[] body = CompressionHelper.DeCompress(reqComp, ReadExactly(stream, int.Parse(request.GetAttribute("len"))));
             string uri = request.GetAttribute("uri");
 
             int error = NSTPError.TS_ERROR_SUCCESS;

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Xml;
 using NSEC.Core.Models.Operations;
 using NSEC.Core.PO;
+using NSEC.Core.Services;
 using NSEC.Core.Util;
 using Xunit;
 
@@ -124,12 +125,31 @@ namespace NSEC.Core.Tests
                 Assert.Equal("<request uri=\"\\docs\\a.txt\" abs=\"1\" />", Request("agent-6"));
                 Reply("agent-6", "");
                 Assert.False(cf.DownFileToFile("\\docs\\a.txt", local, true));
+                Reply("agent-8", null);
+                Assert.False(cf.ListFiles("docs", ref xml));
             }
             finally
             {
                 cf.Close();
                 Reply("agent-8", null);
                 Reply("agent-6", null);
+            }
+
+            // A listing that arrives in two pieces is read whole.
+            byte[] listing = Encoding.UTF8.GetBytes("<files><file name=\"b.txt\"/></files>");
+            Computer alice = ComputerPool.GetInstance().GetComputer(Env.Alice);
+            alice.servPort = Env.Split(SocketHelper.BuildPacketHeader(8, (uint)listing.Length).Concat(listing.Take(9)).ToArray(), listing.Skip(9).ToArray());
+            cf = new CFClient(Env.Alice);
+            try
+            {
+                string xml = null;
+                Assert.True(cf.Connect() && cf.ListFiles("docs", ref xml));
+                Assert.Equal("<files><file name=\"b.txt\"/></files>", xml);
+            }
+            finally
+            {
+                cf.Close();
+                alice.servPort = Env.Stub.AgentPort;
             }
             Assert.False(new CFClient(Env.Carol).Connect());
         }

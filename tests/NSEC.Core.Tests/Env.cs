@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using MySql.Data.MySqlClient;
 using NSEC.Core.Models.Common;
@@ -92,6 +94,28 @@ namespace NSEC.Core.Tests
                 System.Threading.Thread.Sleep(100);
             }
             Assert.True(done());
+        }
+
+        /// <summary>
+        /// Listens on a free port and answers one connection with first and, a moment later,
+        /// second, so that they arrive in two reads.
+        /// </summary>
+        public static int Split(byte[] first, byte[] second)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new System.Threading.Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    client.GetStream().Write(first, 0, first.Length);
+                    System.Threading.Thread.Sleep(300);
+                    client.GetStream().Write(second, 0, second.Length);
+                    client.GetStream().CopyTo(Stream.Null);
+                }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
         /// <summary>

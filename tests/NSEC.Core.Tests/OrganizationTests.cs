@@ -382,9 +382,9 @@ namespace NSEC.Core.Tests
                                CommonUtil.IsNullAttributes(null), CommonUtil.NodeZero(a.SelectSingleNode("b")), CommonUtil.NodeZero(null),
                                CommonUtil.AttributesZero(a.Attributes["n"]), CommonUtil.AttributesZero(null) });
             // A Chinese character takes two columns; Mono's code page 936 drops a half one.
-            Assert.Equal(new[] { "short", "one two...", "abcdef...", "安全管...", "安全管..." },
+            Assert.Equal(new[] { "short", "one two...", "abcdef...", "安全管...", "安全管...", "Why?..." },
                 new[] { Truncate.getDes("short", 10), Truncate.getDes("one two three", 10), Truncate.getDes("abcdefghijkl", 6),
-                        Truncate.getDes("安全管理控制台系统", 6), Truncate.getDes("安全管理控制台系统", 7) });
+                        Truncate.getDes("安全管理控制台系统", 6), Truncate.getDes("安全管理控制台系统", 7), Truncate.getDes("Why? Because", 4) });
             Assert.Equal("0cc175b9c0f1b6a831c399e269772661", HashHelper.GetMD5("a"));
         }
 
@@ -393,7 +393,7 @@ namespace NSEC.Core.Tests
         {
             Assert.Equal("Re: 你好 world", RFC2047Decoder.Parse("Re: =?utf-8?B?5L2g?= =?utf-8?B?5aW9?= world"));
             Assert.Equal("a b=c", RFC2047Decoder.Parse("=?utf-8?Q?a_b=3Dc?="));
-            Assert.Equal("x ", RFC2047Decoder.Parse("x =?utf-8?B?5L2g"));
+            Assert.Equal("x =?utf-8?B?5L2g", RFC2047Decoder.Parse("x =?utf-8?B?5L2g"));
             Assert.Equal("plain", RFC2047Decoder.Parse("plain"));
         }
     }

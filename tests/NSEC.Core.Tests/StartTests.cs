@@ -316,6 +316,18 @@ namespace NSEC.Core.Tests
         }
 
         [Fact]
+        public void ResponseHeaderInPiecesIsReadWhole()
+        {
+            byte[] reply = new byte[518];
+            Encoding.UTF8.GetBytes("<response error=\"0\" len=\"6\"/>").CopyTo(reply, 0);
+            Encoding.UTF8.GetBytes("answer").CopyTo(reply, 512);
+            using (NSConnection con = new NSConnection("127.0.0.1", Env.Split(reply.Take(100).ToArray(), reply.Skip(100).ToArray())))
+            {
+                Assert.Equal("answer", Encoding.UTF8.GetString(NSTP.TSSendRequest(con, new NSTPRequest { cmd = 90 }).buffer));
+            }
+        }
+
+        [Fact]
         public void ServerErrorsAreNotReadAsSuccess()
         {
             string local = Path.GetTempFileName();
